@@ -142,7 +142,7 @@ namespace Live.VELRANEX.Popups.Installer
 
                 using (WebClient client = new WebClient())
                 {
-                    var xmlString = client.DownloadString("https://updates.vendor.example/version.xml");
+                    var xmlString = client.DownloadString(Properties.Settings.Default.UpdateUrl);
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(xmlString);
 
