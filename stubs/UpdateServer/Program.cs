@@ -17,6 +17,7 @@ namespace UpdateServer
             String zipPath = Path.Combine(Path.GetTempPath(), "popups_package.zip");
             File.Delete(zipPath);
             ZipFile.CreateFromDirectory(args[0], zipPath);
+            byte[] package = File.ReadAllBytes(zipPath);
 
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(prefix);
@@ -35,7 +36,7 @@ namespace UpdateServer
                 }
                 else if (request == "GET /popups_package.zip")
                 {
-                    body = File.ReadAllBytes(zipPath);
+                    body = package;
                 }
                 else
                 {
