@@ -131,32 +131,38 @@ namespace Live.VELRANEX.Popups.Installer
         {
 
             IsLoading = Visibility.Visible;
-            String downloadPath = "popups_package.zip";
+            String downloadPath = Path.Combine(Path.GetTempPath(), "popups_package.zip");
 
             await Task.Run(async () =>
             {
                 String path = GetPopupsInstallPath();
 
-                DeleteAppDir();
-                Directory.CreateDirectory(path);
-
-                using (WebClient client = new WebClient())
+                try
                 {
-                    var xmlString = client.DownloadString(Properties.Settings.Default.UpdateUrl);
-                    XmlDocument doc = new XmlDocument();
-                    doc.LoadXml(xmlString);
+                    using (WebClient client = new WebClient())
+                    {
+                        var xmlString = client.DownloadString(Properties.Settings.Default.UpdateUrl);
+                        XmlDocument doc = new XmlDocument();
+                        doc.LoadXml(xmlString);
 
-                    String downloadUrl = GetXmlNodeValue(doc, "/item", "url");
-                    client.DownloadFile(downloadUrl, downloadPath);
+                        String downloadUrl = GetXmlNodeValue(doc, "/item", "url");
+                        client.DownloadFile(downloadUrl, downloadPath);
+                    }
+
+                    await KillApp();
+                    DeleteAppDir();
+                    Directory.CreateDirectory(path);
+
+                    ZipFile.ExtractToDirectory(downloadPath, path);
+
+                    await Task.FromResult<bool>(true);
                 }
-                
-                
-                ZipFile.ExtractToDirectory(downloadPath, path);
-
-                await Task.FromResult<bool>(true);
-                File.Delete(downloadPath);
-                IsLoading = Visibility.Hidden;
-                Prepare();
+                finally
+                {
+                    File.Delete(downloadPath);
+                    IsLoading = Visibility.Hidden;
+                    Prepare();
+                }
             });
         }
 
@@ -165,7 +171,7 @@ namespace Live.VELRANEX.Popups.Installer
             return false;
         }
         
-        internal async void Uninstall()
+        internal async Task Uninstall()
         {
             IsLoading = Visibility.Visible;
 
@@ -186,7 +192,7 @@ namespace Live.VELRANEX.Popups.Installer
             }
         }
 
-        internal async void InstallPackage()
+        internal async Task InstallPackage()
         {
             IsLoading = Visibility.Visible;
 
@@ -240,8 +246,10 @@ namespace Live.VELRANEX.Popups.Installer
         internal async void Reconfigure3CX()
         {
             await Kill3CX();
-            Patch3CX();
-            MessageBox.Show("Reconfiguration succeeded!", "Success", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            if (Patch3CX())
+            {
+                MessageBox.Show("Reconfiguration succeeded!", "Success", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            }
         }
 
         public Task Kill3CX()

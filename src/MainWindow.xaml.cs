@@ -20,10 +20,10 @@ namespace Live.VELRANEX.Popups.Installer
             Logic.GetInstance().Prepare();
         }
 
-        private void UninstallButton_Click(object sender, RoutedEventArgs e)
+        async private void UninstallButton_Click(object sender, RoutedEventArgs e)
         {
             this.Cursor = Cursors.Wait;
-            Logic.GetInstance().Uninstall();
+            await Logic.GetInstance().Uninstall();
             this.Cursor = Cursors.Arrow;
             MessageBox.Show("Uninstall succeeded", "Success", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             Logic.GetInstance().Prepare();
@@ -33,7 +33,7 @@ namespace Live.VELRANEX.Popups.Installer
         async private void Button_Click(object sender, RoutedEventArgs e)
         {
             this.Cursor = Cursors.Wait;
-            Logic.GetInstance().InstallPackage();
+            await Logic.GetInstance().InstallPackage();
             this.Cursor = Cursors.Arrow;
             Logic.GetInstance().Prepare();
         }
