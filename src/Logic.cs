@@ -154,8 +154,6 @@ namespace Live.VELRANEX.Popups.Installer
                     Directory.CreateDirectory(path);
 
                     ZipFile.ExtractToDirectory(downloadPath, path);
-
-                    await Task.FromResult<bool>(true);
                 }
                 finally
                 {
